@@ -1,0 +1,13 @@
+using System;
+
+namespace UniversalIndexer
+{
+    internal static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            UniversalIndexer.Main.Run();
+        }
+    }
+}
