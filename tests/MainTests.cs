@@ -91,6 +91,28 @@ namespace UniversalIndexer.Tests
         }
 
         [Fact]
+        public void IndexesAPcrBelowTheFirstOne()
+        {
+            byte[] stream = new[]
+            {
+                Packet(65, 0, 16, 0, 2, 176, 18, 0, 1, 193, 0, 0, 225, 0),
+                // PCR 10.0 s, then 9.5 s.
+                Packet(1, 0, 32, 183, 16, 0, 6, 221, 208, 126, 0),
+                Packet(65, 0, 17, 0, 0, 1, 224),
+                Packet(1, 0, 34, 183, 16, 0, 6, 133, 236, 126, 0),
+                Packet(65, 0, 19, 0, 0, 1, 224),
+            }.SelectMany(packet => packet).ToArray();
+
+            Run(stream, out byte[] index);
+
+            Assert.Equal(new byte[]
+            {
+                129, 0, 0, 0, 0, 0, 0, 3, 0, 0, 0,
+                129, 0, 0, 255, 255, 255, 128, 5, 0, 0, 0,
+            }, index);
+        }
+
+        [Fact]
         public void RefusesAMissingInput()
         {
             string[] lines = Run(null, out byte[] index);
