@@ -39,8 +39,7 @@ namespace UniversalIndexer
             byte fraction;
             long seconds;
 
-            bool bRetVal = !File.Exists(TSFilename);
-            if (bRetVal)
+            if (!File.Exists(TSFilename))
             {
                 Console.WriteLine("ERROR: Input file [" + TSFilename + "] doesn't exist!");
             }
@@ -48,8 +47,7 @@ namespace UniversalIndexer
             {
                 // Only the last three characters are compared, after lowercasing, so ".TS" is also
                 // accepted.
-                bRetVal = !(Operators.CompareString(TSFilename.Remove(0, TSFilename.Length - 3).ToLower(), ".ts", false) == 0);
-                if (bRetVal)
+                if (TSFilename.Remove(0, TSFilename.Length - 3).ToLower() != ".ts")
                 {
                     Console.WriteLine("ERROR: Input file [" + TSFilename + "] isn't a .ts file!");
                 }
@@ -73,8 +71,6 @@ namespace UniversalIndexer
                     filteredCount = 0;
                     startDate = DateTime.Now;
                     TSPacket = new byte[188];
-                    bool isPmtCandidate;
-                    bool matchesPid;
                     bool isCheck;
                     try
                     {
@@ -83,8 +79,7 @@ namespace UniversalIndexer
                             // The StreamReader is used only for its BaseStream, so the bytes are read
                             // raw with no text decoding.
                             bytesRead = reader.BaseStream.Read(TSPacket, 0, 188);
-                            bRetVal = bytesRead == 188;
-                            if (bRetVal)
+                            if (bytesRead == 188)
                             {
                                 packetCount = checked(packetCount + 1);
                                 syncByte = TSPacket[0];
@@ -95,25 +90,21 @@ namespace UniversalIndexer
                                 adaptationFieldControl = (byte)((TSPacket[3] & 48) >> 4);
                                 // 71 is the 0x47 sync byte. Zeroing bytesRead ends the loop after this
                                 // packet, which is still processed below.
-                                bRetVal = syncByte != 71;
-                                if (bRetVal)
+                                if (syncByte != 71)
                                 {
                                     Console.WriteLine("ERROR: Missing the TS sync byte!");
                                     bytesRead = 0;
                                 }
 
-                                bRetVal = indexingState == 0;
-                                if (bRetVal)
+                                if (indexingState == 0)
                                 {
                                     // PID 8191 is the null packet; only clean, unscrambled,
                                     // payload-only packets that start a unit can carry a PMT start.
-                                    isPmtCandidate = transportErrorIndicator == 0 && payloadUnitStartIndicator == 1 && pid != 8191 && scramblingControl == 0 && adaptationFieldControl == 1;
-                                    if (isPmtCandidate)
+                                    if (transportErrorIndicator == 0 && payloadUnitStartIndicator == 1 && pid != 8191 && scramblingControl == 0 && adaptationFieldControl == 1)
                                     {
                                         // A 00 00 01 prefix means the payload is a PES packet, not a
                                         // table section, so it is passed over.
-                                        matchesPid = !(TSPacket[4] == 0 && TSPacket[5] == 0 && TSPacket[6] == 1);
-                                        if (matchesPid)
+                                        if (!(TSPacket[4] == 0 && TSPacket[5] == 0 && TSPacket[6] == 1))
                                         {
                                             // A zero pointer field, table id 2 and the section syntax
                                             // bit mark a PMT section that starts right after the
@@ -140,14 +131,12 @@ namespace UniversalIndexer
                                 isCheck = indexingState == 1 || indexingState == 2;
                                 if (isCheck)
                                 {
-                                    matchesPid = pid == pcrPid && transportErrorIndicator == 0 && (adaptationFieldControl == 2 || adaptationFieldControl == 3);
-                                    if (matchesPid)
+                                    if (pid == pcrPid && transportErrorIndicator == 0 && (adaptationFieldControl == 2 || adaptationFieldControl == 3))
                                     {
                                         // Byte 4 is the adaptation field length and 0x10 in byte 5 is
                                         // the PCR flag; a PCR is read only when both say one is
                                         // present.
-                                        isPmtCandidate = TSPacket[4] > 0 && (TSPacket[5] & 16) == 16;
-                                        if (isPmtCandidate)
+                                        if (TSPacket[4] > 0 && (TSPacket[5] & 16) == 16)
                                         {
                                             // The 33-bit PCR base starts at byte 6, after the header,
                                             // the adaptation field length and the flags byte; its
@@ -174,8 +163,7 @@ namespace UniversalIndexer
                                 isCheck = indexingState == 2;
                                 if (isCheck)
                                 {
-                                    matchesPid = pid == pcrPid && transportErrorIndicator == 0 && payloadUnitStartIndicator == 1;
-                                    if (matchesPid)
+                                    if (pid == pcrPid && transportErrorIndicator == 0 && payloadUnitStartIndicator == 1)
                                     {
                                         pesCount = checked(pesCount + 1);
                                         // newPCR holds the last PCR seen, so an entry is written only
