@@ -185,7 +185,7 @@ namespace UniversalIndexer
                                             // 12.5 s gives seconds 12 (0C 00 00) and fraction
                                             // round(0.5*255) = 128, and a PCR 0.5 s below the first
                                             // gives seconds -1 (FF FF FF) and fraction 128.
-                                            seconds = checked((long)Math.Round(Math.Floor(newPCR - firstPCR)));
+                                            seconds = checked((long)Math.Floor(newPCR - firstPCR));
                                             indexEntry[3] = checked((byte)(seconds & 255L));
                                             indexEntry[4] = checked((byte)((seconds & 65280L) >> 8));
                                             indexEntry[5] = checked((byte)((seconds & 16711680L) >> 16));
